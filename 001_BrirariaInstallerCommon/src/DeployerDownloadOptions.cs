@@ -1,0 +1,7 @@
+namespace Briraria.Installer.Common;
+
+internal class DeployerDownloadOptions
+{
+    public bool ForceDownload { get; set; }
+    public string SourceUri { get; set; } = Constants.DeployerSourceUrl;
+}

@@ -1,7 +1,6 @@
 using Azure.Storage;
 using Azure.Storage.Blobs;
 using Bc.Development.DevOps;
-using Bc.Development.Util;
 using Briraria.Installer.Common.Abstraction;
 using NuGet.Versioning;
 using System;
@@ -35,7 +34,7 @@ public sealed class AzureStorageIconProvider : IIconProvider, IDisposable
     }
 
     private string GetBaseUri()
-        => $"https://{AccountName}.blob.core.windows.net/{ContainerName}";
+        => Constants.ResolveBlobUrl($"https://{AccountName}.blob.core.windows.net/{ContainerName}");
 
     public void EnableWriteAccess(string key)
     {

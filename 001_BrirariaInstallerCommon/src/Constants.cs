@@ -32,6 +32,21 @@ public static class Constants
     public const string ContentFolderName = "content";
     public const string DeployerSourceUrl = "https://eospublictoolsstorage.blob.core.windows.net/installer/deployer.zip";
 
+    /// <summary>
+    /// A blob URL https://ACCOUNT.blob.core.windows.net/PATH as it is, or ENDPOINT/ACCOUNT/PATH (the path-style form of
+    /// storage emulators) when the environment variable BRIRARIA_BLOB_ENDPOINT names an endpoint.
+    /// </summary>
+    public static string ResolveBlobUrl(string url)
+    {
+        const string blobHostSuffix = ".blob.core.windows.net";
+        var endpoint = Environment.GetEnvironmentVariable("BRIRARIA_BLOB_ENDPOINT");
+        var uri = new Uri(url);
+        if (string.IsNullOrEmpty(endpoint) || !uri.Host.EndsWith(blobHostSuffix, StringComparison.OrdinalIgnoreCase))
+            return url;
+
+        return endpoint.TrimEnd('/') + "/" + uri.Host[..^blobHostSuffix.Length] + uri.PathAndQuery;
+    }
+
     public const string PublicFeedName = "public";
     public const string PublicFeedUri = "https://pkgs.dev.azure.com/BrirariaSolutionsPublic/Briraria.Apps.Public/_packaging/Installer/nuget/v3/index.json";
     public const string InternalFeedName = "internal";

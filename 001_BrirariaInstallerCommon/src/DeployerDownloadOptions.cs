@@ -3,5 +3,5 @@ namespace Briraria.Installer.Common;
 internal class DeployerDownloadOptions
 {
     public bool ForceDownload { get; set; }
-    public string SourceUri { get; set; } = Constants.DeployerSourceUrl;
+    public string SourceUri { get; set; } = Constants.ResolveBlobUrl(Constants.DeployerSourceUrl);
 }

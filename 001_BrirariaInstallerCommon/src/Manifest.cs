@@ -6,7 +6,7 @@ namespace Briraria.Installer.Common;
 [JsonObject(MemberSerialization.OptIn)]
 public class Manifest
 {
-	public static Manifest? FromFile(string filename) => Load(File.OpenRead(filename));
+	public static Manifest? FromFile(string filename) => File.Exists(filename) ? Load(File.OpenRead(filename)) : null;
 
 	public static Manifest FromFileStrict(string filename) =>
 		FromFile(filename) ?? throw new InvalidOperationException($"Manifest file '{filename}' not found.");

@@ -386,7 +386,7 @@ public class PackageInstaller
 
     private ILogger<PackageInstaller> CreateLogger(string packageId)
     {
-        return LogHelper.CreateLogger<PackageInstaller>(targetPackageId: packageId, _session.AssertCurrentScope());
+        return LogHelper.CreateLogger<PackageInstaller>(packageId: packageId, _session.AssertCurrentScope());
     }
 
     public async Task PublishPackage(PackageWithContent pwc, string publishingKey)

@@ -1,3 +1,4 @@
+using Hsp.Extensions.Io;
 using NuGet.Versioning;
 
 namespace Briraria.Installer.Common;

@@ -1,5 +1,4 @@
 using Briraria.Installer.Common.Abstraction;
-using Briraria.Installer.Common.Windows;
 using Hsp.Extensions.Io;
 using Microsoft.Extensions.Logging;
 using NuGet.Versioning;

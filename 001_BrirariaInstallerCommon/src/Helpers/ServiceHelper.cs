@@ -144,7 +144,7 @@ namespace Briraria.Installer.Common.Helpers
 					await Task.Delay(TimeSpan.FromMilliseconds(500));
 					if (sw.Elapsed > waitTimeout)
 					{
-						throw new TimeoutException($"The given timeout '{waitTimeout.TotalMilliseconds}'ms has elapsed while waiting for service '{serviceName}' to reach status '{reqStatus}'.");
+						throw new System.TimeoutException($"The given timeout '{waitTimeout.TotalMilliseconds}'ms has elapsed while waiting for service '{serviceName}' to reach status '{reqStatus}'.");
 					}
 					sc.Refresh();
 				}

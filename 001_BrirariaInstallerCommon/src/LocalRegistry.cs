@@ -21,9 +21,20 @@ public class LocalRegistry : ILocalRegistry
 
 	private async Task LockRegistry()
 	{
-		await WaitForLockRelease();
-		
-		await File.WriteAllBytesAsync(RegistryLockPath, Array.Empty<byte>());
+		while (true)
+		{
+			await WaitForLockRelease();
+
+			// CreateNew takes the lock atomically: it fails when another caller took it since the wait.
+			try
+			{
+				await using var lockFile = new FileStream(RegistryLockPath, FileMode.CreateNew);
+				return;
+			}
+			catch (IOException) when (File.Exists(RegistryLockPath))
+			{
+			}
+		}
 	}
 
 	private async Task UnlockRegistry()
@@ -135,9 +146,9 @@ public class LocalRegistry : ILocalRegistry
 
 	public async Task UnregisterPackageAsync(string packageId)
 	{
+		await LockRegistry();
 		try
 		{
-			await LockRegistry();
 			var packages = await ReadRegistry();
 
 			RemoveAllById(packages, packageId);
@@ -152,9 +163,9 @@ public class LocalRegistry : ILocalRegistry
 
 	public async Task RegisterPackageAsync(InstalledPackage package)
 	{
+		await LockRegistry();
 		try
 		{
-			await LockRegistry();
 			var packages = await ReadRegistry();
 
 			RemoveAllById(packages, package.Id);
@@ -171,9 +182,9 @@ public class LocalRegistry : ILocalRegistry
 
 	public async Task<IList<InstalledPackage>> GetInstalledPackagesAsync()
 	{
+		await LockRegistry();
 		try
 		{
-			await LockRegistry();
 			var packages = await ReadRegistry();
 
 			return packages;

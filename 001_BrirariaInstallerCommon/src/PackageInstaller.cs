@@ -39,7 +39,7 @@ public class PackageInstaller
 
         try
         {
-            var zf = Ionic.Zip.ZipFile.Read(localDeployer.FullName);
+            using var zf = Ionic.Zip.ZipFile.Read(localDeployer.FullName);
         }
         catch
         {
@@ -142,7 +142,7 @@ public class PackageInstaller
     [Obsolete("Use a different overload.")]
     public Task<DeploymentFolder> PrepareDeploymentFolder(IPackage package, bool forSelfUpdate = true)
     {
-        return this.PrepareDeploymentFolder(package, new DeploymentOptions { ShowProgress = forSelfUpdate });
+        return this.PrepareDeploymentFolder(package, new DeploymentOptions { ForSelfUpdate = forSelfUpdate });
     }
 
     public Task<DeploymentFolder> PrepareDeploymentFolder(IPackage package, DeploymentOptions? options = null)
@@ -153,7 +153,7 @@ public class PackageInstaller
     [Obsolete("Use a different overload.")]
     public Task<DeploymentFolder> PrepareDeploymentFolder(string packageId, SemanticVersion version, bool forSelfUpdate)
     {
-        return this.PrepareDeploymentFolder(packageId, version, new DeploymentOptions { ShowProgress = forSelfUpdate });
+        return this.PrepareDeploymentFolder(packageId, version, new DeploymentOptions { ForSelfUpdate = forSelfUpdate });
     }
 
     public Task<DeploymentFolder> PrepareDeploymentFolder(string packageId, SemanticVersion version, DeploymentOptions? options = null)
@@ -196,7 +196,8 @@ public class PackageInstaller
         }
 
         this.RaiseOnOperationStarted("Downloading");
-        using (var zf = Ionic.Zip.ZipFile.Read(await _session.AssertCurrentFeed().PackageFeed.GetPackageZipStream(packageId, version)))
+        await using var packageStream = await _session.AssertCurrentFeed().PackageFeed.GetPackageZipStream(packageId, version);
+        using (var zf = Ionic.Zip.ZipFile.Read(packageStream))
         {
             ExtractAllWithinFolder(zf, deploymentFolder.ContentFolder.FullName);
         }
@@ -408,7 +409,7 @@ public class PackageInstaller
 
     public async Task<SemanticVersion?> GetInstalledVersion(string packageId)
     {
-        return (await _session.AssertCurrentScope().Registry.GetInstalledPackagesAsync()).FirstOrDefault(i => i.Id == packageId)?.Version;
+        return (await this.GetInstalledPackage(packageId))?.Version;
     }
 
     public event EventHandler<string>? OnOperationStarted;

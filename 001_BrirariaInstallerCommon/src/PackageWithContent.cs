@@ -19,7 +19,7 @@ public class PackageWithContent : Package
     {
         var manifest = Manifest.FromFolderStrict(folder);
 
-        var zip = new Ionic.Zip.ZipFile();
+        using var zip = new Ionic.Zip.ZipFile();
         zip.AddDirectory(folder);
         using var ms = new MemoryStream();
         zip.Save(ms);

@@ -82,7 +82,7 @@ namespace Briraria.Installer.Common.Helpers
 		public async Task StartService(string serviceName)
 		{
 			_logger.LogInformation("Starting service '{serviceName}'", serviceName);
-			var sc = GetServiceByName(serviceName);
+			using var sc = GetServiceByName(serviceName);
 			if (sc == null)
 			{
 				throw new Exception($"Service '{serviceName}' not found.");
@@ -115,7 +115,7 @@ namespace Briraria.Installer.Common.Helpers
 		public async Task StopService(string serviceName)
 		{
 			_logger.LogInformation("Stopping service '{serviceName}'", serviceName);
-			var sc = GetServiceByName(serviceName);
+			using var sc = GetServiceByName(serviceName);
 			if (sc == null)
 			{
 				throw new Exception($"Service '{serviceName}' not found.");
@@ -128,7 +128,7 @@ namespace Briraria.Installer.Common.Helpers
 		public async Task WaitForStatus(string serviceName, ServiceControllerStatus reqStatus)
 		{
 			var waitTimeout = TimeSpan.FromSeconds(30);
-			var sc = new ServiceController(serviceName);
+			using var sc = new ServiceController(serviceName);
 			var sw = Stopwatch.StartNew();
 			var logsw = Stopwatch.StartNew();
 			var logFrequency = TimeSpan.FromSeconds(2);

@@ -26,33 +26,43 @@ namespace Briraria.Installer.Downloader
 		private async void Install(object sender, RoutedEventArgs e)
 		{
 			this.button.IsEnabled = false;
-			var session = await InstallerSession.Create("Gordon Installer");
-			session.CurrentFeed = await session.Provider.ByName("public");
-			session.AssertCurrentFeed().PackageFeed.NonInteractive = true;
-			session.CurrentScope = await InstallerScope.ById("ed563e1b-001d-4678-9c94-4db1047eec75");
-			PackageInstaller installer = new(session);
-			this.progressBar.Visibility = Visibility.Visible;
-			Package package = (await installer.ListPackages(true)).Where(o => o.Id == "gordon-installer").FirstOrDefault();
-			if (package is not null)
+			try
 			{
-				if (package.CanInstall || package.CanUpdate)
+				var session = await InstallerSession.Create("Gordon Installer");
+				session.CurrentFeed = await session.Provider.ByName("public");
+				session.AssertCurrentFeed().PackageFeed.NonInteractive = true;
+				session.CurrentScope = await InstallerScope.ById("ed563e1b-001d-4678-9c94-4db1047eec75");
+				PackageInstaller installer = new(session);
+				this.progressBar.Visibility = Visibility.Visible;
+				Package package = (await installer.ListPackages(true)).Where(o => o.Id == "gordon-installer").FirstOrDefault();
+				if (package is not null)
 				{
-					await installer.Install(package, null);
-					package = (await installer.ListPackages(true)).Where(o => o.Id == "gordon-installer").FirstOrDefault();
+					if (package.CanInstall || package.CanUpdate)
+					{
+						await installer.Install(package, null);
+						package = (await installer.ListPackages(true)).Where(o => o.Id == "gordon-installer").FirstOrDefault();
+					}
+
+					Process.Start(new ProcessStartInfo()
+					{
+						FileName = Path.Combine(package.InstalledFolder.FullName, "Briraria.Installer.UI.exe")
+					});
+					Environment.Exit(0);
 				}
-
-				Process.Start(new ProcessStartInfo()
+				else
 				{
-					FileName = Path.Combine(package.InstalledFolder.FullName, "Briraria.Installer.UI.exe")
-				});
-				Environment.Exit(0);
+					MessageBox.Show("Cannot find package BRIRARIA Gordon Installer");
+				}
 			}
-			else
+			catch (Exception ex)
 			{
-				MessageBox.Show("Cannot find package BRIRARIA Gordon Installer");
+				MessageBox.Show(ex.Message);
 			}
-
-			this.progressBar.Visibility = Visibility.Hidden;
+			finally
+			{
+				this.button.IsEnabled = true;
+				this.progressBar.Visibility = Visibility.Hidden;
+			}
 		}
 	}
 }

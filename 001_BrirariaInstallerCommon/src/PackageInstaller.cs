@@ -196,7 +196,7 @@ public class PackageInstaller
         }
 
         this.RaiseOnOperationStarted("Downloading");
-        await using var packageStream = await _session.AssertCurrentFeed().PackageFeed.GetPackageZipStream(packageId, version);
+        await using (var packageStream = await _session.AssertCurrentFeed().PackageFeed.GetPackageZipStream(packageId, version))
         using (var zf = Ionic.Zip.ZipFile.Read(packageStream))
         {
             ExtractAllWithinFolder(zf, deploymentFolder.ContentFolder.FullName);

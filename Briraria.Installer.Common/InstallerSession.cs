@@ -42,7 +42,7 @@ public class InstallerSession
 
 	public async Task Initialize()
 	{
-		var feedName  = IsInternal ? "internal" : "public";
+		var feedName  = IsInternal ? Constants.InternalFeedName : Constants.PublicFeedName;
 		var feeds     = await Provider.GetFeeds();
 		CurrentFeed = feeds.FirstOrDefault(a => a.Name == feedName);
 

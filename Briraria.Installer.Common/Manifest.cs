@@ -13,7 +13,7 @@ public class Manifest
 
 	public static Manifest? FromFolder(string folder)
 	{
-		var manifestFilename = new FileInfo(Path.Combine(folder, "installer-manifest.json")).FullName;
+		var manifestFilename = new FileInfo(Path.Combine(folder, Constants.ManifestFileName)).FullName;
 		return FromFile(manifestFilename);
 	}
 
@@ -29,7 +29,7 @@ public class Manifest
 		if(fi.Directory == null)
 			return null;
 
-		var manifestFilename = Path.Combine(fi.Directory.FullName, "installer-manifest.json");
+		var manifestFilename = Path.Combine(fi.Directory.FullName, Constants.ManifestFileName);
 		return Manifest.FromFile(manifestFilename);
 	}
 
@@ -112,7 +112,7 @@ public class Manifest
 
 	public FileInfo SaveToFolder(string folder)
 	{
-		var filename = Path.Combine(folder, "installer-manifest.json");
+		var filename = Path.Combine(folder, Constants.ManifestFileName);
 		return SaveToFile(filename);
 	}
 

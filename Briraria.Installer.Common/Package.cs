@@ -60,7 +60,7 @@ public class Package : IPackage
 	}
     public bool IsAllowedInScope(InstallerScope scope)
     {
-        var isOtherScope = scope.Id != "ed563e1b-001d-4678-9c94-4db1047eec75"; 
+        var isOtherScope = scope.Id != Constants.UserScopeId;
         return (RequiresMachineScope != true || isOtherScope);
     }
 }

@@ -29,9 +29,9 @@ namespace Briraria.Installer.Downloader
 			try
 			{
 				var session = await InstallerSession.Create("Gordon Installer");
-				session.CurrentFeed = await session.Provider.ByName("public");
+				session.CurrentFeed = await session.Provider.ByName(Constants.PublicFeedName);
 				session.AssertCurrentFeed().PackageFeed.NonInteractive = true;
-				session.CurrentScope = await InstallerScope.ById("ed563e1b-001d-4678-9c94-4db1047eec75");
+				session.CurrentScope = await InstallerScope.ById(Constants.UserScopeId);
 				PackageInstaller installer = new(session);
 				this.progressBar.Visibility = Visibility.Visible;
 				Package package = (await installer.ListPackages(true)).Where(o => o.Id == "gordon-installer").FirstOrDefault();

@@ -55,9 +55,9 @@ public class ContainerDeploymentHandler : IDeploymentHandler
     private static async Task CleanupTemporaryFolder(DirectoryInfo folder, ILogger logger)
     {
         var retryContext = new RetryContext<DirectoryInfo>(folder, 3);
-        var res = await retryContext.Run(async (fi, attempt) =>
+        var res = await retryContext.Run(async (ctx, attempt) =>
         {
-            fi.Context.Refresh();
+            ctx.Context.Refresh();
             if (!folder.Exists)
                 return await Task.FromResult(true);
 

@@ -120,7 +120,7 @@ public class InstalledPackage : IPackage, ICloneable
         return ip;
     }
 
-    internal JObject ToJobject()
+    internal JObject ToJObject()
     {
         var obj = JObject.FromObject(this);
         return obj;
@@ -140,6 +140,6 @@ public class InstalledPackage : IPackage, ICloneable
 
     public object Clone()
     {
-        return InstalledPackage.FromJObject(this.ToJobject());
+        return InstalledPackage.FromJObject(this.ToJObject());
     }
 }

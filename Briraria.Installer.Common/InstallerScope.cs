@@ -108,16 +108,16 @@ public sealed class InstallerScope : IEquatable<InstallerScope>
 
     public static async Task<InstallerScope> ByName(string name)
     {
-        var ids = await Enumerate();
-        var res = ids.FirstOrDefault(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) ??
+        var scopes = await Enumerate();
+        var res = scopes.FirstOrDefault(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) ??
                throw new Exception("No scope with name '" + name + "' found.");
         return res;
     }
 
     public static async Task<InstallerScope> ById(string id)
     {
-        var ids = await Enumerate();
-        var res = ids.FirstOrDefault(a => a.Id.Equals(id, StringComparison.OrdinalIgnoreCase)) ??
+        var scopes = await Enumerate();
+        var res = scopes.FirstOrDefault(a => a.Id.Equals(id, StringComparison.OrdinalIgnoreCase)) ??
                   throw new Exception("No scope with id '" + id + "' found.");
         return res;
     }

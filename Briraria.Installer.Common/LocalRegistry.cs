@@ -120,11 +120,11 @@ public class LocalRegistry : ILocalRegistry
 	{
 		var filename = GetRegistryFilename();
 		
-		var jsonText = Newtonsoft.Json.Linq.JArray.FromObject(packages).ToObject<InstalledPackage[]>() ?? Array.Empty<InstalledPackage>();
-		foreach(var ip in jsonText)
+		var storedPackages = Newtonsoft.Json.Linq.JArray.FromObject(packages).ToObject<InstalledPackage[]>() ?? Array.Empty<InstalledPackage>();
+		foreach(var ip in storedPackages)
 			ip.MakeRelativePaths(_baseFolder);
 		
-		await File.WriteAllTextAsync(filename, Newtonsoft.Json.JsonConvert.SerializeObject(jsonText), Encoding.UTF8);
+		await File.WriteAllTextAsync(filename, Newtonsoft.Json.JsonConvert.SerializeObject(storedPackages), Encoding.UTF8);
 	}
 
 	private string GetRegistryFilename()

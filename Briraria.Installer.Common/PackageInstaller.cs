@@ -285,11 +285,11 @@ public class PackageInstaller
 
         foreach (var p in packages.Where(p => p.IsAllowedInScope(scope)))
         {
-            if (installedPackages.TryGetById(p.Id) is { } x)
+            if (installedPackages.TryGetById(p.Id) is { } installed)
             {
-                p.InstalledBy = x.InstalledBy;
-                p.InstalledFolder = x.InstallPath.ToDirectoryInfo();
-                p.InstalledVersion = x.Version;
+                p.InstalledBy = installed.InstalledBy;
+                p.InstalledFolder = installed.InstallPath.ToDirectoryInfo();
+                p.InstalledVersion = installed.Version;
             }
         }
 

@@ -7,13 +7,13 @@ namespace Briraria.Installer.Common.Helpers
 	[SupportedOSPlatform("windows")]
 	internal class ShortcutHelper
 	{
-		private static readonly Type MType = Type.GetTypeFromProgID("WScript.Shell")!;
+		private static readonly Type ShellType = Type.GetTypeFromProgID("WScript.Shell")!;
 
 		public static void Create(string fileName, string targetPath, string arguments, string workingDirectory, string description, string hotkey, string iconPath)
 		{
-			var shell = Activator.CreateInstance(MType) ?? throw new InvalidOperationException("Cannot create instance of " + MType.FullName);
+			var shell = Activator.CreateInstance(ShellType) ?? throw new InvalidOperationException("Cannot create instance of " + ShellType.FullName);
 
-			if (MType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { fileName }) is not IWshShortcut shortcut)
+			if (ShellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { fileName }) is not IWshShortcut shortcut)
 			{
 				throw new InvalidOperationException("Failed to create shortcut");
 			}

@@ -48,8 +48,7 @@ public sealed class AzureStorageIconProvider : IIconProvider, IDisposable
         await using var stream = await _client.GetStreamAsync($"{baseUri}/{iconPath}");
         using var ms = new System.IO.MemoryStream();
         await stream.CopyToAsync(ms);
-        var data = ms.ToArray();
-        return data;
+        return ms.ToArray();
     }
 
     public async Task StoreIcon(string packageId, SemanticVersion version, byte[] data)

@@ -24,7 +24,7 @@ public class ContainerDeploymentHandler : IDeploymentHandler
     public async Task Run(DeploymentFolder df, ILogger logger)
     {
         var sharedFolder = await _container.GetSharedFolder();
-        var newFolder = new DirectoryInfo(Path.Combine(sharedFolder.FullName, (Guid.NewGuid()).ToString()));
+        var newFolder = new DirectoryInfo(Path.Combine(sharedFolder.FullName, Guid.NewGuid().ToString()));
 
         try
         {

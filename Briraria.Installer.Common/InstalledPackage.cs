@@ -96,10 +96,8 @@ public class InstalledPackage : IPackage, ICloneable
             return null; // Not installed
 
         // Search by ID instead of folder, since upgrading or changing version may use a new folder
-        var installedPackage = (await registry.GetInstalledPackagesAsync())
+        return (await registry.GetInstalledPackagesAsync())
             .FirstOrDefault(p => p.Id == manifest.Id);
-
-        return installedPackage;
     }
 
     internal static InstalledPackage FromJObject(JObject obj)
@@ -122,8 +120,7 @@ public class InstalledPackage : IPackage, ICloneable
 
     internal JObject ToJObject()
     {
-        var obj = JObject.FromObject(this);
-        return obj;
+        return JObject.FromObject(this);
     }
     
     internal void MakeAbsolutePaths(string root)

@@ -31,11 +31,10 @@ public sealed class InstallerScope : IEquatable<InstallerScope>
 
         await registry.Migrate(legacyInstalledPackagesFile);
         
-        var s = new InstallerScope(Constants.UserScopeId, "User-wide", baseFolder, registry)
+        return new InstallerScope(Constants.UserScopeId, "User-wide", baseFolder, registry)
         {
             IsEnabled = true
         };
-        return s;
     }
     
     private static async Task<InstallerScope> CreateMachineScope()
@@ -56,11 +55,10 @@ public sealed class InstallerScope : IEquatable<InstallerScope>
 
         await registry.Migrate(legacyInstalledPackagesFile);
         
-        var s = new InstallerScope(Constants.MachineScopeId, "Machine-wide", baseFolder, registry)
+        return new InstallerScope(Constants.MachineScopeId, "Machine-wide", baseFolder, registry)
         {
             IsEnabled = Constants.IsAdministrator
         };
-        return s;
     }
 
     private static DirectoryInfo GetContainerBaseFolder(bool machineScope)
@@ -75,11 +73,10 @@ public sealed class InstallerScope : IEquatable<InstallerScope>
     /// </summary>
     public static async Task<List<InstallerScope>> EnumerateEnabled()
     {
-        var enabledScopes = (await Enumerate()).Where(s => s.IsEnabled).ToList();
-        return enabledScopes;
+        return (await Enumerate()).Where(s => s.IsEnabled).ToList();
     }
 
-    public static async Task<List<InstallerScope>>  Enumerate()
+    public static async Task<List<InstallerScope>> Enumerate()
     {
         var scopes = new List<InstallerScope>()
         {
@@ -109,17 +106,15 @@ public sealed class InstallerScope : IEquatable<InstallerScope>
     public static async Task<InstallerScope> ByName(string name)
     {
         var scopes = await Enumerate();
-        var res = scopes.FirstOrDefault(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) ??
+        return scopes.FirstOrDefault(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) ??
                throw new Exception("No scope with name '" + name + "' found.");
-        return res;
     }
 
     public static async Task<InstallerScope> ById(string id)
     {
         var scopes = await Enumerate();
-        var res = scopes.FirstOrDefault(a => a.Id.Equals(id, StringComparison.OrdinalIgnoreCase)) ??
+        return scopes.FirstOrDefault(a => a.Id.Equals(id, StringComparison.OrdinalIgnoreCase)) ??
                   throw new Exception("No scope with id '" + id + "' found.");
-        return res;
     }
 
     /// <summary>

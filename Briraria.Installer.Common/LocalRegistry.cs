@@ -185,9 +185,7 @@ public class LocalRegistry : ILocalRegistry
 		await LockRegistry();
 		try
 		{
-			var packages = await ReadRegistry();
-
-			return packages;
+			return await ReadRegistry();
 		}
 		finally
 		{

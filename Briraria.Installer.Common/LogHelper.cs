@@ -52,7 +52,6 @@ public static class LogHelper
 		fi.Directory?.Create();
 
 		var fsLoggerFactory = new LoggerFactory(new[] { new FileLoggerProvider(filename) });
-		var logger          = fsLoggerFactory.CreateLogger<T>();
-		return logger;
+		return fsLoggerFactory.CreateLogger<T>();
 	}
 }

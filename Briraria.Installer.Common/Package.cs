@@ -61,6 +61,6 @@ public class Package : IPackage
     public bool IsAllowedInScope(InstallerScope scope)
     {
         var isOtherScope = scope.Id != Constants.UserScopeId;
-        return (RequiresMachineScope != true || isOtherScope);
+        return RequiresMachineScope != true || isOtherScope;
     }
 }

@@ -18,16 +18,15 @@ public class PackageInstaller
     {
         _session = session;
 
-        //// Throws if there is no active scope or the scope is disabled
+        // Throws if there is no active scope or the scope is disabled
         session.AssertCurrentScope().AssertEnabled();
     }
 
     private async Task<InstalledPackage?> GetInstalledPackage(string packageId)
     {
-        var result = (await _session.AssertCurrentScope().Registry.GetInstalledPackagesAsync())
+        return (await _session.AssertCurrentScope().Registry.GetInstalledPackagesAsync())
             .Where(p => p.Id.Equals(packageId, StringComparison.OrdinalIgnoreCase))
             .MaxBy(p => p.Version);
-        return result;
     }
 
     private static bool IsDeployerValid(FileInfo localDeployer)
@@ -98,7 +97,7 @@ public class PackageInstaller
         }
         else
         {
-            logger?.LogInformation($"Using cached deployer from {{path}}", localDeployer.FullName);
+            logger?.LogInformation("Using cached deployer from {path}", localDeployer.FullName);
         }
 
         logger?.LogDebug("Done");
@@ -238,7 +237,7 @@ public class PackageInstaller
             ScopeId = _session.AssertCurrentScope().Id
         };
         manifest.WriteToFile(deploymentFolder.DeploymentManifestFile.FullName);
-        await PackageInstaller.WriteDeployerToFolder(deploymentFolder.DeployerFolder, null, this.CreateLogger(packageId));
+        await WriteDeployerToFolder(deploymentFolder.DeployerFolder, null, this.CreateLogger(packageId));
 
         return deploymentFolder;
     }
